@@ -86,11 +86,13 @@ public class CrystalRuleTests
 public class GridRuleTests : GameTest
 {
   [Theory]
-  [InlineData(3, 3)]
-  [InlineData(1, 0)]
+  [InlineData(4, 3)]
+  [InlineData(3, 0)]
   public void TheComboGrowsWithCountAndDifficultyOrFallsBack(int difficulty, int joinedCount)
   {
-    var (grid, clicked) = LevelWith((g, c) => c.IsDiscovered && Discovered(g, c.Type).All(d => d.Bonus == Bonus.None));
+    // With no crystal joined, at most two are resolved, and a truncated factor of 0 makes the
+    // combo fall back to count x difficulty.
+    var (grid, clicked) = LevelWith((g, c) => c.IsDiscovered && Discovered(g, c.Type).All(d => d.Bonus == Bonus.None) && Discovered(g, c.Type).Count <= 2 + joinedCount);
     var resolved = Discovered(grid, clicked.Type);
     Cut(resolved);
 
@@ -106,9 +108,8 @@ public class GridRuleTests : GameTest
     grid.Difficulty = difficulty;
     Click(clicked);
 
-    // At difficulty 1 a truncated factor is 0, and the combo falls back to count x difficulty.
     var n = resolved.Count;
-    var combo = difficulty == 1 ? n : n * (n / 3) * 3;
+    var combo = joinedCount == 0 ? n * 3 : n * (n / 3) * 5;
     Assert.Equal(combo, grid.LastCombo);
     Assert.Equal(combo.ToString(), Label("Combo").text);
     Assert.Equal(combo.ToString(), Label("Score").text);
