@@ -886,14 +886,15 @@ public class GridManager : MonoBehaviour
         // value back.
         var initValue = int.Parse(text.text, System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture);
 
-        // Easing toward destValue only approaches it, and the int cast truncates each step. The
-        // loop therefore stops 15 short and the final value is written directly below. If
-        // destValue is not above the shown value, the loop never runs.
+        // Easing toward destValue only approaches it, and the int cast truncates each step, so
+        // each step moves at least 1, or a short frame would stall the loop. The loop stops 15
+        // short and the final value is written directly below. If destValue is not above the
+        // shown value, the loop never runs.
         var cap = Mathf.Max(initValue, destValue - 15);
 
         while (initValue < cap && text.tag == "Updating")
         {
-            initValue = (int)((initValue + destValue * (5f * Time.deltaTime)) / (1f + 5f * Time.deltaTime));
+            initValue = Mathf.Max(initValue + 1, (int)((initValue + destValue * (5f * Time.deltaTime)) / (1f + 5f * Time.deltaTime)));
             text.text = initValue.ToString("N0");
             yield return null;
         }

@@ -29,6 +29,11 @@ namespace UnityEngine
     internal static AsyncOperation Loading;
 
     /// <summary>
+    /// The frames run per second of game time.
+    /// </summary>
+    public static int FrameRate = 60;
+
+    /// <summary>
     /// Clears every object, scene, input and timer, as a new start of the program.
     /// </summary>
     public static void Reset()
@@ -44,6 +49,7 @@ namespace UnityEngine
       Loading = null;
       Time.time = 0;
       Time.frameCount = 0;
+      FrameRate = 60;
       SceneManager.Reset();
       Application.Reset();
       Social.Active = null;
@@ -428,7 +434,7 @@ namespace UnityEngine
 
   public static class Time
   {
-    public static float deltaTime => 1f / 60f;
+    public static float deltaTime => 1f / Engine.FrameRate;
     public static float time { get; internal set; }
     public static int frameCount { get; internal set; }
   }

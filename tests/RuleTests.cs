@@ -86,9 +86,10 @@ public class CrystalRuleTests
 public class GridRuleTests : GameTest
 {
   [Theory]
-  [InlineData(4, 3)]
-  [InlineData(3, 0)]
-  public void TheComboGrowsWithCountAndDifficultyOrFallsBack(int difficulty, int joinedCount)
+  [InlineData(4, 3, 60)]
+  [InlineData(4, 3, 144)]
+  [InlineData(3, 0, 60)]
+  public void TheComboGrowsWithCountAndDifficultyOrFallsBack(int difficulty, int joinedCount, int frameRate)
   {
     // With no crystal joined, at most two are resolved, and a truncated factor of 0 makes the
     // combo fall back to count x difficulty.
@@ -106,6 +107,7 @@ public class GridRuleTests : GameTest
     }
 
     grid.Difficulty = difficulty;
+    Engine.FrameRate = frameRate;
     Click(clicked);
 
     var n = resolved.Count;
