@@ -11,14 +11,14 @@ public class Crystal
 
     #region Constructors
 
-    public Crystal(int type, int x, int y, Bonus bonus, int dIndex)
+    public Crystal(int type, int x, int y, Bonus bonus, int designIndex)
     {
         Type = type;
         X = x;
         Y = y;
         Bonus = bonus;
         DefaultShine = bonus == Bonus.None ? ShineLevel.Medium : ShineLevel.Low;
-        DesignIndex = dIndex;
+        DesignIndex = designIndex;
     }
 
     #endregion
