@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The rules that the jobs rest on, by part.
+/// The rules that the features rest on, by part.
 /// </summary>
 public class CrystalRuleTests
 {

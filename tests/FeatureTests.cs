@@ -5,9 +5,9 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 /// <summary>
-/// One test a job of the game, played through the scenes that the example builds.
+/// One test a feature of the game, played through the scenes that the example builds.
 /// </summary>
-public class JobTests : GameTest
+public class FeatureTests : GameTest
 {
   [Fact]
   public void PlayShowsTheLoadingScreenThenANewBoard()
