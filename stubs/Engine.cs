@@ -32,6 +32,7 @@ namespace UnityEngine
     /// The frames run per second of game time.
     /// </summary>
     public static int FrameRate = 60;
+    private static double _clock;
 
     /// <summary>
     /// Clears every object, scene, input and timer, as a new start of the program.
@@ -48,6 +49,7 @@ namespace UnityEngine
       PendingScene = null;
       Loading = null;
       Time.time = 0;
+      _clock = 0;
       Time.frameCount = 0;
       FrameRate = 60;
       SceneManager.Reset();
@@ -83,7 +85,8 @@ namespace UnityEngine
     public static void Step()
     {
       Time.frameCount++;
-      Time.time = Time.frameCount * Time.deltaTime;
+      // Summed frame by frame, so a change of frame rate keeps the clock running forward.
+      Time.time = (float)(_clock += Time.deltaTime);
 
       var live = Live().ToList();
       foreach (var behaviour in live.OfType<MonoBehaviour>().Where(b => !b.Started))
